@@ -1,0 +1,31 @@
+using System;
+using System.Collections.Generic;
+using System.Runtime.CompilerServices;
+
+namespace Updater.Extensions;
+
+internal static class AsyncEnumerableEx
+{
+    [MethodImpl(MethodImplOptions.AggressiveInlining)]
+    internal static T FirstOrDefaultEnumerable<T>(this IEnumerable<T> source, Func<T, bool> predicate)
+    {
+        switch (source)
+        {
+            case null:
+            case not null when predicate is null:
+                return default;
+        }
+
+        using IEnumerator<T> e = source.GetEnumerator();
+        while (e.MoveNext())
+        {
+            T x = e.Current;
+            if (!predicate(x))
+                continue;
+
+            return x;
+        }
+
+        return default;
+    }
+}
