@@ -1,0 +1,6 @@
+namespace torvizo_player.Themes;
+
+public class Theme
+{
+	public string Name;
+}
