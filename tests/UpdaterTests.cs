@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.IO.Compression;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -13,8 +14,8 @@ namespace Updater.Tests;
 
 public class UpdaterTests
 {
-    // Serves one request on 127.0.0.1 (a free port) with the given status and bytes, Content-Length set.
-    private static string Serve(byte[] body, int status)
+    // Serves one request on 127.0.0.1 (a free port) with the given status and bytes, Content-Length and any Content-Encoding set.
+    private static string Serve(byte[] body, int status, string encoding = null)
     {
         var probe = new TcpListener(IPAddress.Loopback, 0);
         probe.Start();
@@ -28,6 +29,8 @@ public class UpdaterTests
         {
             HttpListenerContext context = listener.GetContext();
             context.Response.StatusCode = status;
+            if (encoding != null)
+                context.Response.AddHeader("Content-Encoding", encoding);
             context.Response.ContentLength64 = body.Length;
             context.Response.OutputStream.Write(body, 0, body.Length);
             context.Response.Close();
@@ -58,10 +61,18 @@ public class UpdaterTests
         Assert.Equal(Payload, File.ReadAllBytes(path));
         Assert.Equal(100, progress[^1]);
 
-        foreach (string url in new[] { "", Serve(Payload, 404) })
+        var gzipped = new MemoryStream();
+        using (var gzip = new GZipStream(gzipped, CompressionMode.Compress))
+            gzip.Write(Payload);
+        var unzipped = new TaskCompletionSource<bool>();
+        DownloadManager.DownloadFileAsync(Serve(gzipped.ToArray(), 200, "gzip"), path, progress.Add, unzipped.SetResult);
+        Assert.True(unzipped.Task.Wait(10000) && unzipped.Task.Result);
+        Assert.Equal(Payload, File.ReadAllBytes(path));
+
+        foreach ((string url, string target) in new[] { ("", path), (Serve(Payload, 404), path), (Serve(Payload, 200), Path.Combine(path, "file")) })
         {
             var failed = new TaskCompletionSource<bool>();
-            DownloadManager.DownloadFileAsync(url, path, progress.Add, failed.SetResult);
+            DownloadManager.DownloadFileAsync(url, target, progress.Add, failed.SetResult);
             Assert.True(failed.Task.Wait(10000));
             Assert.False(failed.Task.Result);
         }

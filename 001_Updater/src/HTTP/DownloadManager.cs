@@ -55,7 +55,7 @@ internal class DownloadManager
             HttpWebRequest webRequest = MakeRequest(url.Trim());
             webRequest.Credentials = CredentialCache.DefaultCredentials;
             webRequest.CachePolicy = new RequestCachePolicy(RequestCacheLevel.NoCacheNoStore);
-            webRequest.Headers.Add("Accept-Encoding: gzip,deflate");
+            webRequest.AutomaticDecompression = DecompressionMethods.GZip | DecompressionMethods.Deflate;
             var state = new RequestState
             {
                 HttpRequest = webRequest
@@ -80,6 +80,7 @@ internal class DownloadManager
 
                 if (state.HttpResponse.StatusCode != HttpStatusCode.OK)
                 {
+                    state.HttpResponse.Close();
                     finishedCallback.Invoke(false);
                     return;
                 }
@@ -95,28 +96,39 @@ internal class DownloadManager
 
                 int bytesRead = 0;
                 var readBuffer = new byte[bufferSize];
-                var writeStream = new FileStream(zipPath, FileMode.Create, FileAccess.Write, FileShare.None, bufferSize, true);
-                while (true)
+                try
                 {
-                    int count = state.StreamResponse.Read(readBuffer, 0, bufferSize);
-                    if (count > 0)
+                    using var writeStream = new FileStream(zipPath, FileMode.Create, FileAccess.Write, FileShare.None, bufferSize, true);
+                    while (true)
                     {
-                        writeStream.Write(readBuffer, 0, count);
-                        bytesRead += count;
+                        int count = state.StreamResponse.Read(readBuffer, 0, bufferSize);
+                        if (count > 0)
+                        {
+                            writeStream.Write(readBuffer, 0, count);
+                            bytesRead += count;
 
-                        var p = (double)bytesRead / length;
-                        progressCallback.Invoke((int)(100 * p));
+                            var p = (double)bytesRead / length;
+                            if (length != -1)
+                                progressCallback.Invoke((int)(100 * p));
 
-                        continue;
+                            continue;
+                        }
+
+                        var progress = length == -1 ? 1 : (double)bytesRead / length;
+                        progressCallback.Invoke((int)(100 * progress));
+                        break;
                     }
 
-                    var progress = (double)bytesRead / length;
-                    progressCallback.Invoke((int)(100 * progress));
-                    break;
+                    writeStream.Flush();
+                }
+                catch (Exception e) when (e is IOException or UnauthorizedAccessException)
+                {
+                    state.StreamResponse.Close();
+                    state.HttpResponse.Close();
+                    finishedCallback.Invoke(false);
+                    return;
                 }
 
-                writeStream.Flush();
-                writeStream.Close();
                 state.StreamResponse.Close();
                 state.HttpResponse.Close();
 
