@@ -4,7 +4,7 @@ using System.Runtime.CompilerServices;
 
 namespace Updater.Extensions;
 
-internal static class AsyncEnumerableEx
+internal static class EnumerableEx
 {
     [MethodImpl(MethodImplOptions.AggressiveInlining)]
     internal static T FirstOrDefaultEnumerable<T>(this IEnumerable<T> source, Func<T, bool> predicate)
