@@ -9,12 +9,8 @@ internal static class EnumerableEx
     [MethodImpl(MethodImplOptions.AggressiveInlining)]
     internal static T FirstOrDefaultEnumerable<T>(this IEnumerable<T> source, Func<T, bool> predicate)
     {
-        switch (source)
-        {
-            case null:
-            case not null when predicate is null:
-                return default;
-        }
+        if (source == null || predicate == null)
+            return default;
 
         using IEnumerator<T> e = source.GetEnumerator();
         while (e.MoveNext())
