@@ -107,9 +107,8 @@ internal class DownloadManager
                             writeStream.Write(readBuffer, 0, count);
                             bytesRead += count;
 
-                            var p = (double)bytesRead / length;
                             if (length != -1)
-                                progressCallback.Invoke((int)(100 * p));
+                                progressCallback.Invoke((int)(100 * ((double)bytesRead / length)));
 
                             continue;
                         }
