@@ -96,6 +96,7 @@ internal class DownloadManager
 
                 int bytesRead = 0;
                 var readBuffer = new byte[bufferSize];
+                bool written = true;
                 try
                 {
                     using var writeStream = new FileStream(zipPath, FileMode.Create, FileAccess.Write, FileShare.None, bufferSize, true);
@@ -122,16 +123,13 @@ internal class DownloadManager
                 }
                 catch (Exception e) when (e is IOException or UnauthorizedAccessException)
                 {
-                    state.StreamResponse.Close();
-                    state.HttpResponse.Close();
-                    finishedCallback.Invoke(false);
-                    return;
+                    written = false;
                 }
 
                 state.StreamResponse.Close();
                 state.HttpResponse.Close();
 
-                finishedCallback.Invoke(true);
+                finishedCallback.Invoke(written);
             }, state);
         }
     }
